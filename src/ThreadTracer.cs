@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Net.Sockets;
 using System.Net;
-using NicoLib;
 using Asynchrony.Workers;
 
 namespace Nicort.Providers
@@ -106,6 +105,7 @@ namespace Nicort.Providers
 
             MonitoringArticle[] prev = null;
             MonitoringArticle[] next;
+            TimeSpan timeout;
 
             do
             {
@@ -172,7 +172,6 @@ namespace Nicort.Providers
                     System.Console.WriteLine(ex);
                 }
 
-                TimeSpan timeout;
                 if (wait.Count > 0)
                 {
                     timeout = wait.Dequeue();
