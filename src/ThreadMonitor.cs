@@ -125,10 +125,11 @@ class ThreadMonitor : AsyncWorker.Simple
 					}
 					catch (Exception ex_) { ex = ex_; }
 
-					// fire event regardless of result value
+					// fire event regardless of result value, then hand a read error to the handlers below
 					this.manager.FireRetrieveDone(this.article, archive, ex);
+					if (ex != null) throw ex;
 
-					// A null archive stops this monitor's loop.
+					// A null archive with no error (the thread is gone) stops this monitor's loop.
 					if (archive == null)
 						break;
 
