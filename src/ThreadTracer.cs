@@ -119,10 +119,10 @@ namespace Nicort.Providers
                     do
                     {
                         // The first attempt is not a timeout; each retry after it reports the
-                        // running count.
+                        // failed attempts so far.
                         if (timeoutCounter++ > 0)
                         {
-                            this.manager.FireMenuTimeout(this.board, timeoutCounter);
+                            this.manager.FireMenuTimeout(this.board, timeoutCounter - 1);
                         }
                         menu = this.board.CreateSnapshot().Menu;
 

@@ -76,6 +76,14 @@ sealed class BoardServer : IDisposable
 			stream.Write(data, 0, data.Length);
 	}
 
+	/// <summary>
+	/// Stops the server answering (its port still accepts), or lets it answer again.
+	/// </summary>
+	public void Pause(bool paused)
+	{
+		Process.Start("kill", (paused ? "-STOP " : "-CONT ") + this.process.Id).WaitForExit();
+	}
+
 	public void Dispose()
 	{
 		this.process.Kill();
