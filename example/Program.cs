@@ -73,6 +73,9 @@ static class Program
 		manager.Start();
 		Console.ReadLine();
 		manager.Shutdown();
+		// Shutdown() does not wait for the reader threads: exiting here ends them quietly, where
+		// Mono would abort them at the end of Main.
+		Environment.Exit(0);
 		return 0;
 	}
 
