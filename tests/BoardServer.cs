@@ -20,25 +20,26 @@ sealed class BoardServer : IDisposable
 
 	readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 	readonly Process process;
+	readonly int port;
 
 	public BoardServer()
 	{
 		var listener = new TcpListener(IPAddress.Loopback, 0);
 		listener.Start();
-		this.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+		this.port = ((IPEndPoint)listener.LocalEndpoint).Port;
 		listener.Stop();
 
 		var script = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
 		while (!File.Exists(Path.Combine(script, "stubs", "bbs_server.py")))
 			script = Path.GetDirectoryName(script);
 		Directory.CreateDirectory(this.folder);
-		this.process = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(script, "stubs", "bbs_server.py") + "\" " + this.Port + " \"" + this.folder + "\"") { UseShellExecute = false });
+		this.process = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(script, "stubs", "bbs_server.py") + "\" " + this.port + " \"" + this.folder + "\"") { UseShellExecute = false });
 
 		for (var i = 0; ; i++)
 		{
 			try
 			{
-				using (new TcpClient("127.0.0.1", this.Port))
+				using (new TcpClient("127.0.0.1", this.port))
 					break;
 			}
 			catch (SocketException) when (i < 100)
@@ -48,8 +49,7 @@ sealed class BoardServer : IDisposable
 		}
 	}
 
-	public int Port { get; private set; }
-	public string Host { get { return "127.0.0.1:" + this.Port; } }
+	public string Host { get { return "127.0.0.1:" + this.port; } }
 
 	/// <summary>
 	/// Writes subject.txt from (number, title, count) entries.

@@ -16,11 +16,11 @@ namespace Nicort.Tests
 public class ThreadManagerTests
 {
 
-	static Comment Take(BlockingCollection<Comment> received)
+	static T Take<T>(BlockingCollection<T> received)
 	{
-		Comment comment;
-		Assert.True(received.TryTake(out comment, 10000), "no comment arrived");
-		return comment;
+		T item;
+		Assert.True(received.TryTake(out item, 10000), "nothing arrived");
+		return item;
 	}
 
 	static readonly string[] Numbers = { "1700000000", "1700003600", "1700007200" };
@@ -123,7 +123,7 @@ public class ThreadManagerTests
 				Assert.Equal(new[] { keys[0], keys[1] }, joined);
 				Assert.True(manager.IsMonitoring(keys[1]));
 				Assert.False(manager.IsMonitoring(keys[2]));
-				Assert.Equal(new[] { keys[0], keys[1] }, candidates.Take().Select(c => c.Key));
+				Assert.Equal(new[] { keys[0], keys[1] }, Take(candidates).Select(c => c.Key));
 			});
 		}
 	}
@@ -137,7 +137,7 @@ public class ThreadManagerTests
 			var manager = ThreadManager.CreateForBoard(new Board(new Service(), server.Host, "test"), null, "晩ご飯", null);
 			var candidates = new BlockingCollection<MonitoringArticle[]>();
 			manager.OnUpdateMonitoringStatus += (cands, monitorings) => candidates.Add(cands);
-			Follow(manager, 1, () => Assert.Equal(new[] { keys[2] }, candidates.Take().Select(c => c.Key)));
+			Follow(manager, 1, () => Assert.Equal(new[] { keys[2] }, Take(candidates).Select(c => c.Key)));
 		}
 	}
 
