@@ -260,11 +260,11 @@ namespace Nicort.Providers
     public struct UriInfo
     {
         /// <summary>
-        /// The board is the last path segment made of non-digit, non-dot characters; an optional
-        /// numeric segment after it is the thread. When there is no thread segment, Thread is an
-        /// empty string.
+        /// The board is the last whole path segment made of non-digit, non-dot characters; an
+        /// optional numeric segment after it is the thread, and a segment after that is ignored.
+        /// When there is no thread segment, Thread is an empty string.
         /// </summary>
-        static readonly Regex re = new Regex(@"//(?<host>[^/]+)(/.+)*/(?<board>[^/\.0-9]+)(/(?<thread>[0-9]+))?", RegexOptions.ExplicitCapture | RegexOptions.Compiled);
+        static readonly Regex re = new Regex(@"//(?<host>[^/]+)(/.+)*/(?<board>[^/\.0-9]+)(?=/|$)(/(?<thread>[0-9]+))?", RegexOptions.ExplicitCapture | RegexOptions.Compiled);
 
         public readonly string Host;
         public readonly string Board;

@@ -89,6 +89,13 @@ public class RuleTests
 		Assert.Equal("news", board.Board);
 		Assert.Equal("", board.Thread);
 
+		var suffixed = UriInfo.Parse("http://127.0.0.1:8080/test/read.cgi/news/1700000000/l50");
+		Assert.Equal("news", suffixed.Board);
+		Assert.Equal("1700000000", suffixed.Thread);
+		var bbs = Nicort.Providers.BBS.UriInfo.Parse("http://127.0.0.1:8080/test/read.cgi/news/1700000000/l50");
+		Assert.Equal("news", bbs.Board);
+		Assert.Equal("1700000000", bbs.Thread);
+
 		Assert.Throws<FormatException>(() => UriInfo.Parse("http://127.0.0.1:8080/"));
 	}
 

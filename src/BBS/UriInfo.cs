@@ -6,10 +6,10 @@ namespace Nicort.Providers.BBS
     public struct UriInfo
     {
         /// <summary>
-        /// Host is the first segment after "//"; the board is the last segment without dots or
-        /// digits, optionally followed by a numeric thread segment.
+        /// Host is the first segment after "//"; the board is the last whole segment without dots
+        /// or digits, optionally followed by a numeric thread segment and then any other segment.
         /// </summary>
-        private static readonly Regex re = new Regex("//(?<host>[^/]+)(/.+)*/(?<board>[^/\\.0-9]+)(/(?<thread>[0-9]+))?");
+        private static readonly Regex re = new Regex("//(?<host>[^/]+)(/.+)*/(?<board>[^/\\.0-9]+)(?=/|$)(/(?<thread>[0-9]+))?");
 
         public readonly string Host;
         public readonly string Board;

@@ -130,8 +130,9 @@ namespace Nicort.Providers.FilterStrategies
             // Spaces are removed last, after the multi-character boilerplate strings have been
             // stripped.
             filteredBuilder.Replace(" ", "").Replace("\u3000", "");
-            // Runs after lowering, so "Part" and "PART" are removed as well.
-            filteredBuilder.Replace("part", "");
+            // FilterUtility has already lowered and widened the text, so "Part" and "PART" arrive
+            // as full-width "ｐａｒｔ".
+            filteredBuilder.Replace("ｐａｒｔ", "");
             filteredBuilder.Replace("修正", "");
 
             return new NormalizedText(text, filteredText, filteredBuilder.ToString());
