@@ -103,7 +103,7 @@ class ThreadCollection : AsyncCollection<ThreadMonitor>
 				currents.ToDictionary(m => m, m => Array.IndexOf(candKeys, m.Article.Key));
 			// Monitors absent from the candidates rank -1 and sort first, so the last element is
 			// the lowest-ranked kept one.
-			var ordedren = currents.OrderBy(m => rankMap[m]).ToArray();
+			var ordered = currents.OrderBy(m => rankMap[m]).ToArray();
 
 			foreach (var ignored in currents.Where(m => !candKeys.Contains(m.Article.Key)))
 				dropped.Add(ignored);
@@ -113,11 +113,11 @@ class ThreadCollection : AsyncCollection<ThreadMonitor>
 
 			// When the top candidate is not monitored and slots are full, drop the worst current
 			// monitor to make room.
-			if ((ordedren.Length > 0) &&
-				(rankMap[ordedren[0]] != 0) &&
+			if ((ordered.Length > 0) &&
+				(rankMap[ordered[0]] != 0) &&
 				(currents.Length - dropped.Count >= this.manager.MonitoringThreadCount))
 			{
-				var last = ordedren[ordedren.Length - 1];
+				var last = ordered[ordered.Length - 1];
 				if (!dropped.Contains(last))
 					dropped.Add(last);
 			}

@@ -114,7 +114,7 @@ public static class FilterUtility
 			if (IsFilterBinaryOperator(t))
 				return t.ToUpper();
 			// Keeps the operator prefix intact so normalizing cannot alter it.
-			if (IsFilterAnaryOperator(t[0]))
+			if (IsFilterUnaryOperator(t[0]))
 				return t[0] + normalizer(t.Substring(1));
 			return normalizer(t);
 		}).ToArray();
@@ -203,7 +203,7 @@ public static class FilterUtility
 		return false;
 	}
 
-	private static bool IsFilterAnaryOperator(char ch)
+	private static bool IsFilterUnaryOperator(char ch)
 	{
 		if ((ch == '!') || (ch == '-'))
 		{
