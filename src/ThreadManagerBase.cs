@@ -46,7 +46,7 @@ public abstract class ThreadManagerBase : AsyncManager
 		catch (Exception) { }
 	}
 
-	internal static void FireReceiveMessage(ThreadManager sender, ThreadMonitor monitor, CommentArchive archive)
+	internal static void FireReceiveComment(ThreadManager sender, ThreadMonitor monitor, CommentArchive archive)
 	{
 		var ev = sender.OnReceiveComment;
 		if (ev != null)

@@ -62,8 +62,7 @@ class ThreadMonitor : AsyncWorker.Simple
 	{
 		try
 		{
-			var ak = this.article.Key;
-			return ak.ToString();
+			return this.article.Key.ToString();
 		}
 		catch
 		{
@@ -138,7 +137,7 @@ class ThreadMonitor : AsyncWorker.Simple
 					if (Interlocked.Exchange(ref timeoutcnt, 0) > 0)
 						this.manager.FireTimeout(this.article, 0);
 
-					ThreadManagerBase.FireReceiveMessage(this.manager, this, archive);
+					ThreadManagerBase.FireReceiveComment(this.manager, this, archive);
 				}
 				catch (TimeoutException)
 				{

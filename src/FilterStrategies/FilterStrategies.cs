@@ -216,7 +216,7 @@ namespace Nicort.Providers.FilterStrategies
                         x = 1.15 - 0.3 * sum_s / (max_s - 1);
                     }
 
-                    sum += 1.0 * x;
+                    sum += x;
                 }
                 sum_s++;
             }

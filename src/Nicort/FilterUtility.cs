@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.VisualBasic;
-using __VB = Microsoft.VisualBasic;
 
 namespace Nicort
 {
