@@ -46,16 +46,6 @@ public abstract class ThreadManagerBase : AsyncManager
 		catch (Exception) { }
 	}
 
-	internal static void FireReceiveComment(ThreadManager sender, ThreadMonitor monitor, CommentArchive archive)
-	{
-		var ev = sender.OnReceiveComment;
-		if (ev != null)
-		{
-			try { ev(sender, monitor.Article, archive); }
-			catch (Exception) { }
-		}
-	}
-
 	protected internal void FireJoinArticle(Article article)
 	{
 		try

@@ -137,7 +137,7 @@ class ThreadMonitor : AsyncWorker.Simple
 					if (Interlocked.Exchange(ref timeoutcnt, 0) > 0)
 						this.manager.FireTimeout(this.article, 0);
 
-					ThreadManagerBase.FireReceiveComment(this.manager, this, archive);
+					ThreadManagerBase.FireReceiveComment(this.manager, this.article, archive);
 				}
 				catch (TimeoutException)
 				{
